@@ -9,7 +9,6 @@ namespace MauiApp1;
 
 #pragma warning disable WMK008
 
-[XamlFilePath("MainPage.xaml")]
 public partial class MainPage : ContentPage
 {
     private Point startPoint;
@@ -323,7 +322,7 @@ public partial class MainPage : ContentPage
                 machineInfo,
 
                 // 成功
-                onSuccess: async (successResult) =>
+                successCallback: async (successResult) =>
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
@@ -344,7 +343,7 @@ public partial class MainPage : ContentPage
                 },
 
                 // 失败
-                onFailed: async (errorResult) =>
+                errorCallback: async (errorResult) =>
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
@@ -360,7 +359,7 @@ public partial class MainPage : ContentPage
                 },
 
                 // 已登录
-                onAlreadyLoggedIn: () =>
+                finishCallback: () =>
                 {
                     return Task.CompletedTask;
                 }

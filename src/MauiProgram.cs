@@ -70,7 +70,7 @@ public static class MauiProgram
 
         builder.Services.AddSingleton<IAutoStartService>(_ => null);
         builder.Services.AddSingleton<IWindowCaptureService>(_ => new MacWindowCaptureService());
-        builder.Services.AddSingleton<IMacColorKeyService>(_ => new MacColorMonitorService());
+        builder.Services.AddSingleton<IMacColorKeyService>(sp => new MacColorMonitorService(sp.GetRequiredService<IWindowCaptureService>()));
 
         builder.Services.AddSingleton<MainPage>();
         builder.Services.AddSingleton<VersionService>();

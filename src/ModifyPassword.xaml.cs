@@ -120,7 +120,7 @@ public partial class ModifyPassword : ContentPage
                 account,
                 originalPassword,
                 newPassword,
-                onSuccess: async (result) =>
+                successCallback: async (result) =>
                 {
                     // 密码重置成功回调（在主线程执行UI操作）
                     await MainThread.InvokeOnMainThreadAsync(async () =>
@@ -136,7 +136,7 @@ public partial class ModifyPassword : ContentPage
                         await Navigation.PopToRootAsync();
                     });
                 },
-                onFailed: async (result) =>
+                errorCallback: async (result) =>
                  {
                      // 密码重置失败回调
                      await MainThread.InvokeOnMainThreadAsync(() =>

@@ -44,7 +44,7 @@ namespace MauiApp1
                 await rechargeService.RechargeAsync(
                        account,
                       card,
-                      onSuccess: async (result) =>
+                      successCallback: async (result) =>
                       {
                           // 成功时隐藏遮罩（即使会关闭弹窗）
                           KamiOverlay.IsVisible = false;
@@ -59,7 +59,7 @@ namespace MauiApp1
                            await CloseAsync();
                       });
                        },
-                       onFail: async (result) =>
+                       errorCallback: async (result) =>
                        {
                            if (_isPopupClosed) return;
                            _isPopupClosed = true;
@@ -73,7 +73,7 @@ namespace MauiApp1
 
                            await CloseAsync();
                        },
-                       onComplete: async () =>
+                       finishCallback: async () =>
                        {
                            await MainThread.InvokeOnMainThreadAsync(() =>
                            {
@@ -108,7 +108,7 @@ namespace MauiApp1
             try
             {
                 await _services.UserInfo.GetUserInfoAsync(
-                    onSuccess: async (result) =>
+                    successCallback: async (result) =>
                     {
                         if (result.User != null)
                         {
@@ -118,10 +118,10 @@ namespace MauiApp1
 
                         }
                     },
-                    onFail: async (result) =>
+                    errorCallback: async (result) =>
                     {
                     },
-                    onComplete: async () => await Task.CompletedTask
+                    finishCallback: async () => await Task.CompletedTask
                 );
             }
             catch (Exception)

@@ -18,7 +18,7 @@ namespace MauiApp1.Services
         private readonly string _appKey;
         private readonly string _aesKey;
 
-        public const string BaseUrl = "https://www.backend.example/";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("BACKEND_BASE_URL") ?? "https://www.backend.example/";
 
         private static readonly Lazy<BaseNetworkingService> _instance = new Lazy<BaseNetworkingService>(() =>
         {

@@ -72,7 +72,7 @@ namespace MauiApp1.Utilities
                 aesAlg.Mode = CipherMode.CBC; // CBC模式
                 aesAlg.Padding = PaddingMode.PKCS7; // PKCS7填充
 
-                var decryptor = aesAlg.CreateDecryptor();
+                var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.Key); // 密钥同时用作IV
                 var encryptedBytes = Convert.FromBase64String(data);
                 var decryptedBytes = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
