@@ -1,0 +1,2 @@
+-- Troublemaker add-on (classic)
+Troublemaker = {}
