@@ -98,7 +98,7 @@ public sealed class MacPlatform
         var context = new MauiContext(new HostServices(MauiApp.Services, this));
         App = (App)MauiApp.Services.GetRequiredService<IApplication>();
         App.Handler = new HostHandler(context, this);
-        App.PageAppearing += (_, page) => page.IsPlatformEnabled = true;
+        App.PageAppearing += (_, page) => EnablePage(page);
 
         Window = (Window)((IApplication)App).CreateWindow(null);
         Window.Handler = new HostHandler(context, this);
@@ -108,6 +108,16 @@ public sealed class MacPlatform
         if (Window.Page is NavigationPage nav) nav.CurrentPage.IsPlatformEnabled = true;
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();
+    }
+
+    /// <summary>
+    /// A page the platform shows is enabled, and what it asked for before (alerts) is delivered,
+    /// as when the platform's navigation to it finishes.
+    /// </summary>
+    private static void EnablePage(Page page)
+    {
+        page.IsPlatformEnabled = true;
+        typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(page, [page, EventArgs.Empty]);
     }
 
     /// <summary>The page on top: the navigation stack's current page.</summary>
