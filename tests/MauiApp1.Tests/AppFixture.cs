@@ -23,9 +23,17 @@ public sealed class AppFixture : IDisposable
     public static string BackendUrl { get; } = Backend.Services.GetRequiredService<IServer>()
         .Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/";
 
+    /// <summary>While set, the backend holds every request until it is completed.</summary>
+    public static TaskCompletionSource? HoldRequests;
+
     private static WebApplication StartBackend()
     {
         var app = BackendServer.Create(["--urls", "http://127.0.0.1:0"]);
+        app.Use(async (context, next) =>
+        {
+            if (HoldRequests is { } hold) await hold.Task;
+            await next();
+        });
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }

@@ -23,7 +23,7 @@ public class BehindLoginTests : AppTest, IDisposable
     /// <summary>Waits for the heartbeat's first refusal and stops it, so no check outlives the test.</summary>
     private async Task StopHeartbeatAfterFirstRefusal(Task<string> firstFailure)
     {
-        Assert.False(string.IsNullOrEmpty(await firstFailure.WaitAsync(Wait)));
+        Assert.Equal("登录已失效，请重新登录", await firstFailure.WaitAsync(Wait));
         Heartbeat.Stop();
     }
 

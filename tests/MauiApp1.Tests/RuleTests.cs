@@ -76,14 +76,18 @@ public class ServiceRuleTests
     }
 
     [Fact]
-    public async Task Login_IgnoresARepliesOnceANewerRequestHasStarted()
+    public async Task Login_IgnoresRepliesOnceANewerRequestHasStarted()
     {
         var networking = BaseNetworkingService.Instance;
         var results = new List<string?>();
         Func<LoginResult, Task> record = r => { lock (results) results.Add(r.Message); return Task.CompletedTask; };
 
+        // No reply comes back before the newer request has started.
+        var hold = AppFixture.HoldRequests = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var login = new LoginService(networking).LoginAsync("demo", "wrong", "code", "info", record, record, null);
         var newer = networking.BaseNetworkingAsync("api/app/get_version_list");
+        AppFixture.HoldRequests = null;
+        hold.SetResult();
         await Task.WhenAll(login, newer);
 
         Assert.Empty(results);
