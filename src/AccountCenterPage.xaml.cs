@@ -14,7 +14,6 @@ namespace MauiApp1
         {
             InitializeComponent();
             _services = services;
-            ShowAccount();
         }
 
         protected override async void OnAppearing()

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static MauiApp1.Platforms.MacCatalyst.MacOSInterop;
 using MauiApp1.Services;
 using static MauiApp1.Services.AutomationPermissionManager;
 
@@ -11,14 +12,11 @@ namespace MauiApp1.Platforms.MacCatalyst
     /// </summary>
     public class MacColorMonitorService : IMacColorKeyService
     {
-        private const string CoreGraphicsLib = "/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics";
-        private const string CoreFoundationLib = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
         private const int kCGHIDEventTap = 0;
         private const int IntervalMs = 200;
 
         [DllImport(CoreGraphicsLib)] private static extern IntPtr CGEventCreateKeyboardEvent(IntPtr source, ushort keyCode, [MarshalAs(UnmanagedType.I1)] bool keyDown);
         [DllImport(CoreGraphicsLib)] private static extern void CGEventPost(int tap, IntPtr e);
-        [DllImport(CoreFoundationLib)] private static extern void CFRelease(IntPtr cf);
 
         private readonly IWindowCaptureService _capture;
         private CancellationTokenSource? _cts;

@@ -10,6 +10,11 @@ namespace MauiApp1.Platforms.MacCatalyst
     public static class MacOSInterop
     {
         private const string LibObjC = "/usr/lib/libobjc.dylib";
+        internal const string CoreGraphicsLib = "/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics";
+        internal const string CoreFoundationLib = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
+
+        [DllImport(CoreFoundationLib)]
+        internal static extern void CFRelease(IntPtr cf);
 
         [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
         public static extern IntPtr IntPtr_objc_msgSend(IntPtr receiver, IntPtr selector);

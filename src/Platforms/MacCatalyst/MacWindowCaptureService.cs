@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static MauiApp1.Platforms.MacCatalyst.MacOSInterop;
 using CoreGraphics;
 
 namespace MauiApp1.Platforms.MacCatalyst
@@ -9,8 +10,6 @@ namespace MauiApp1.Platforms.MacCatalyst
     /// </summary>
     public class MacWindowCaptureService : Services.IWindowCaptureService
     {
-        private const string CoreGraphicsLib = "/System/Library/Frameworks/CoreGraphics.framework/CoreGraphics";
-        private const string CoreFoundationLib = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
 
         private const uint kCGWindowListOptionOnScreenOnly = 1;
         private const uint kCGWindowListExcludeDesktopElements = 16;
@@ -34,7 +33,6 @@ namespace MauiApp1.Platforms.MacCatalyst
         [DllImport(CoreFoundationLib)] [return: MarshalAs(UnmanagedType.I1)] private static extern bool CFNumberGetValue(IntPtr number, int type, out int value);
         [DllImport(CoreFoundationLib)] private static extern IntPtr CFStringCreateWithCString(IntPtr allocator, string value, uint encoding);
         [DllImport(CoreFoundationLib)] private static extern IntPtr CFDataGetBytePtr(IntPtr data);
-        [DllImport(CoreFoundationLib)] private static extern void CFRelease(IntPtr cf);
 
         public byte[] LeftCornerColor { get; private set; } = new byte[3];
         public byte[] RightCornerColor { get; private set; } = new byte[3];
