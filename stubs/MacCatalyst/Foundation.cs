@@ -128,5 +128,7 @@ namespace CoreGraphics
     public struct CGRect
     {
         public double X, Y, Width, Height;
+
+        public static CGRect Null => new() { X = double.PositiveInfinity, Y = double.PositiveInfinity };
     }
 }

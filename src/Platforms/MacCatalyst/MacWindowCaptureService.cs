@@ -43,8 +43,7 @@ namespace MauiApp1.Platforms.MacCatalyst
             if (windowId == 0) return;
 
             // CGRectNull: the bounds of the window itself
-            var bounds = new CGRect { X = double.PositiveInfinity, Y = double.PositiveInfinity };
-            IntPtr image = CGWindowListCreateImage(bounds, kCGWindowListOptionIncludingWindow, windowId, kCGWindowImageBoundsIgnoreFraming);
+            IntPtr image = CGWindowListCreateImage(CGRect.Null, kCGWindowListOptionIncludingWindow, windowId, kCGWindowImageBoundsIgnoreFraming);
             if (image == IntPtr.Zero) return;
             IntPtr data = IntPtr.Zero;
             try
