@@ -242,11 +242,11 @@ namespace MauiApp1.Services
             var tcs = new TaskCompletionSource<T>();
             
             // 添加超时机制
-            var cts = new CancellationTokenSource(PermissionRequestTimeoutMs);
+            using var cts = new CancellationTokenSource(PermissionRequestTimeoutMs);
             // After the timeout fires, the dispatched function may still run later on the main
             // thread. Its result is then dropped, because the TrySet calls do nothing on a
             // completed task.
-            cts.Token.Register(() =>
+            using var registration = cts.Token.Register(() =>
             {
                 if (!tcs.Task.IsCompleted)
                 {

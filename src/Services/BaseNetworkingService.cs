@@ -130,6 +130,9 @@ namespace MauiApp1.Services
                 // 7. 执行请求
                 var response = await _client.ExecuteAsync<ApiBaseResponse>(request);
 
+                // 期间已发出更新的请求：这份过期的回复不交给监听器
+                if (CurrentRequestId != id) return;
+
 
                 // 8. 处理响应
                 if (!response.IsSuccessful || response.Data == null)
@@ -159,7 +162,7 @@ namespace MauiApp1.Services
             }
             finally
             {
-                OnRequestFinish?.Invoke();
+                if (CurrentRequestId == id) OnRequestFinish?.Invoke();
             }
         }
 

@@ -72,8 +72,7 @@ namespace MauiApp1.Services
                         var response = System.Text.Json.JsonSerializer.Deserialize<PasswordResetData>(res);
 
                         // Success requires both moreOtherData and its request_safe_code to be
-                        // non-null. Otherwise neither callback runs, even though the request
-                        // itself succeeded.
+                        // non-null. Otherwise the error callback runs.
                         if (response?.moreOtherData != null)
                         {
                             var request_safe_code = response.moreOtherData.request_safe_code;
@@ -92,6 +91,8 @@ namespace MauiApp1.Services
                                 }
                             }
                         }
+                        if (response?.moreOtherData?.request_safe_code == null)
+                            errorCallback?.Invoke(new PasswordResetResult(false, "无效的响应数据"));
                     }
                     else
                     {

@@ -20,7 +20,7 @@ public class VersionService
     }
 
     /// <summary>
-    /// successCallBack fires only when the response parses and carries a list. errorCallback gets
+    /// successCallBack fires only when the response parses and lists a version. errorCallback gets
     /// the server's error text or an exception message. finishCallback runs when the service raises
     /// OnRequestFinish.
     /// </summary>
@@ -46,8 +46,8 @@ public class VersionService
 
                     var post = JsonSerializer.Deserialize<VersionData>(res);
 
-                    // A reply with no list raises neither callback.
-                    if (post?.list != null)
+                    // A reply with no list, or an empty one, raises neither callback.
+                    if (post?.list is { Count: > 0 })
                     {
                         VersionCheckResult result = new VersionCheckResult(isSuccess: true, message: "请求成功，版本号: " + post.list[0].number + ",更新url地址: " + post.list[0].update_package, data: post);
                                successCallBack?.Invoke(result);

@@ -13,6 +13,8 @@ namespace MauiApp1.Utilities
         /// </summary>
         public static string Encrypt(string data, string key)
         {
+            // 关键：限制key长度最大16字节
+            key = key.Length > 16 ? key.Substring(0, 16) : key;
             using (var aes = Aes.Create())
             {
                 aes.Padding = PaddingMode.PKCS7;   // PKCS7填充
@@ -50,7 +52,7 @@ namespace MauiApp1.Utilities
                 aesAlg.Mode = CipherMode.CBC; // CBC模式
                 aesAlg.Padding = PaddingMode.PKCS7; // PKCS7填充
 
-                var encryptor = aesAlg.CreateEncryptor();
+                var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.Key); // 密钥同时用作IV
                 var dataBytes = Encoding.UTF8.GetBytes(data);
                 var encryptedBytes = encryptor.TransformFinalBlock(dataBytes, 0, dataBytes.Length);
                 return encryptedBytes;

@@ -26,7 +26,7 @@ namespace MauiApp1.Utilities
                 _tempZipPath = Path.Combine(tempDir, fileName);
 
                 // 下载文件
-                var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                 response.EnsureSuccessStatusCode();
 
                 using (var fileStream = new FileStream(_tempZipPath, FileMode.Create))

@@ -15,6 +15,9 @@ public class RuleTests
         var key = SensitiveDataManager.AesKey;
         var text = "{\"account\":\"demo\",\"password\":\"密码 123\"}";
         Assert.Equal(text, CryptoHelper.Decrypt(CryptoHelper.Encrypt(text, key), key));
+        Assert.Equal(text, CryptoHelper.Decrypt(Convert.ToBase64String(CryptoHelper.EncryptWithOutBase64(text, key)), key));
+        var longKey = key + "-longer";
+        Assert.Equal(text, CryptoHelper.Decrypt(CryptoHelper.Encrypt(text, longKey), longKey));
     }
 
     [Fact]
@@ -91,6 +94,23 @@ public class ServiceRuleTests
         await Task.WhenAll(login, newer);
 
         Assert.Empty(results);
+    }
+
+    [Fact]
+    public async Task Recharge_OverlappingCalls_OnlyTheNewerGetsItsReply_Once()
+    {
+        var recharge = new CardRechargeService(BaseNetworkingService.Instance);
+        var results = new List<string>();
+        Func<RechargeResult, Task> Record(string call) => r => { lock (results) results.Add(call + r.Message); return Task.CompletedTask; };
+
+        var hold = AppFixture.HoldRequests = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var first = recharge.RechargeAsync("demo", "CARD-1", Record("1:"), Record("1:"));
+        var second = recharge.RechargeAsync("demo", "CARD-2", Record("2:"), Record("2:"));
+        AppFixture.HoldRequests = null;
+        hold.SetResult();
+        await Task.WhenAll(first, second);
+
+        Assert.Equal(["2:卡密无效"], results);
     }
 
     [Fact]
