@@ -139,7 +139,14 @@ namespace MauiApp1
                         _downloadCompletionSource.TrySetResult(false);
                         return;
                     }
-                    await extractor.ExtractFileAsync(zipPath, retailPath, null);
+                    await extractor.ExtractFileAsync(zipPath, retailPath, (ok, extractMessage) =>
+                    {
+                        if (!ok)
+                        {
+                            _downloadErrorMessage = "正式服" + extractMessage;
+                            _downloadCompletionSource.TrySetResult(false);
+                        }
+                    });
                 });
 
                 // If there is no classic folder, the run succeeds after only the retail pack.
@@ -157,14 +164,23 @@ namespace MauiApp1
                         _downloadCompletionSource.TrySetResult(false);
                         return;
                     }
-                    await extractor.ExtractFileAsync(zipPath, classicPath, null);
+                    await extractor.ExtractFileAsync(zipPath, classicPath, (ok, extractMessage) =>
+                    {
+                        if (!ok)
+                        {
+                            _downloadErrorMessage = "怀旧服" + extractMessage;
+                            _downloadCompletionSource.TrySetResult(false);
+                        }
+                    });
                 });
 
-                // This cannot overwrite a false already set by a failed download callback.
+                // This cannot overwrite a false already set by a failed download or extraction callback.
                 _downloadCompletionSource.TrySetResult(true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _downloadErrorMessage = "插件更新出错: " + ex.Message;
+                _downloadCompletionSource.TrySetResult(false);
             }
             finally
             {

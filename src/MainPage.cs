@@ -31,7 +31,7 @@ public partial class MainPage : ContentPage
         checkbox_CheckedChanged();
     }
 
-    protected override void OnAppearing()
+    protected override async void OnAppearing()
     {
         base.OnAppearing();
         Dispatcher.Dispatch(() => myEntry1.Focus());
@@ -43,7 +43,7 @@ public partial class MainPage : ContentPage
         }
 
         var cachedAccount = Preferences.Get("cached_account", string.Empty);
-        var cachedPassword = Preferences.Get("cached_password", string.Empty);
+        var cachedPassword = await SecureStorage.Default.GetAsync("cached_password") ?? string.Empty;
 
         myEntry2.Text = cachedPassword;
         myEntry1.Text = cachedAccount;
@@ -214,14 +214,14 @@ public partial class MainPage : ContentPage
     private async void HideRegisterUnderline()
     {
         _registerBtnTokenSource?.Cancel();
-        _registerBtnTokenSource = new CancellationTokenSource();
+        var hideTokenSource = _registerBtnTokenSource = new CancellationTokenSource();
 
         try
         {
             // 动画直到结束
             rebtnUnderline.AnchorX = 1; // 从右侧收缩
             await rebtnUnderline.ScaleXTo(0, 100, Easing.SinIn);
-            if (_registerBtnTokenSource.IsCancellationRequested)
+            if (hideTokenSource.IsCancellationRequested)
             {
                 // 说明动画被新取消了，说明 ShowUnderline 刚刚被调用
                 // 此时我们不应该执行隐藏操作
@@ -259,14 +259,14 @@ public partial class MainPage : ContentPage
     private async void HideModifyUnderline()
     {
         _modifyBtnTokenSource?.Cancel();
-        _modifyBtnTokenSource = new CancellationTokenSource();
+        var hideTokenSource = _modifyBtnTokenSource = new CancellationTokenSource();
 
         try
         {
             // 动画直到结束
             rebtnUnderline2.AnchorX = 1; // 从右侧收缩
             await rebtnUnderline2.ScaleXTo(0, 100, Easing.SinIn);
-            if (_modifyBtnTokenSource.IsCancellationRequested)
+            if (hideTokenSource.IsCancellationRequested)
             {
                 // 说明动画被新取消了，说明 ShowUnderline 刚刚被调用
                 // 此时我们不应该执行隐藏操作
@@ -286,7 +286,7 @@ public partial class MainPage : ContentPage
     {
         myEntry1.Focus();
 
-        AutoLabel.TextColor = checkbox.IsChecked ? Colors.White : Colors.White;
+        AutoLabel.TextColor = checkbox.IsChecked ? Colors.Blue : Colors.White;
     }
 
     private async void OnLoginButtonClicked(object sender, EventArgs e)
@@ -298,8 +298,6 @@ public partial class MainPage : ContentPage
     {
         var account = myEntry1.Text;
         var password = myEntry2.Text;
-        Preferences.Set("cached_account", account);
-        Preferences.Set("cached_password", password);
         var machineCode = MachineCodeGenerator.GetMachineCode();
         var machineInfo = MachineCodeGenerator.GetCpuIdParameter();
         Preferences.Set("machine_code", machineCode);
@@ -312,6 +310,10 @@ public partial class MainPage : ContentPage
         }
         try
         {
+            // 密码存入钥匙串，不以明文留在偏好设置里
+            Preferences.Set("cached_account", account);
+            await SecureStorage.Default.SetAsync("cached_password", password);
+            Preferences.Remove("cached_password");
             LoginOverlay.IsVisible = true;
             loginbtn.IsEnabled = false;
 

@@ -151,6 +151,7 @@ public partial class ModifyPassword : ContentPage
         catch (Exception ex)
         {
              // 捕获服务调用过程中的异常（如网络异常、依赖未注入等）
+            ModifyOverlay.IsVisible = false;
             await DisplayAlert("异常", $"密码重置过程出错: {ex.Message}", "确定");
         }
     }

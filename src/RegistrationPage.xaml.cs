@@ -157,6 +157,7 @@ namespace MauiApp1
             }
             catch (Exception ex)
             {
+                RegisterOverlay.IsVisible = false;
                 await DisplayAlert("异常", $"注册过程出错: {ex.Message}", "确定");
             }
         }

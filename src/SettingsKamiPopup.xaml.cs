@@ -97,6 +97,8 @@ namespace MauiApp1
                     chargebtn.IsEnabled = true;
                     chargebtn.Text = "充值";
                 });
+
+                await CloseAsync();
             }
         }
 

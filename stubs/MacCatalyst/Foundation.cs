@@ -35,6 +35,7 @@ namespace Foundation
     public class NSString : NSObject
     {
         public static IntPtr CreateNative(string value) => IntPtr.Zero;
+        public static void ReleaseNative(IntPtr handle) { }
     }
 
     public class NSNumber : NSObject

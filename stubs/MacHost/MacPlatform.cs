@@ -1,9 +1,10 @@
 // Stand-in for the Mac Catalyst platform, which can't run here: it does the part of the
 // platform that the app needs and no more. It gives MAUI's plain net10.0 build what it lacks
-// (Preferences in a JSON file, FileSystem folders, DeviceInfo, a main thread with a dispatcher),
-// builds the app through MauiProgram.CreateMauiApp, creates its window with a handler whose
-// MauiContext wraps the app's services, delivers alerts (each is recorded and its button pressed)
-// and enables the pages it shows. It draws nothing: Program prints the current page as text.
+// (Preferences in a JSON file, SecureStorage in memory, FileSystem folders, DeviceInfo, a main
+// thread with a dispatcher), builds the app through MauiProgram.CreateMauiApp, creates its
+// window with a handler whose MauiContext wraps the app's services, delivers alerts (each is
+// recorded and its button pressed) and enables the pages it shows. It draws nothing: Program
+// prints the current page as text.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.Json;
@@ -38,6 +39,7 @@ public sealed class MacPlatform
         DataFolder = Directory.CreateDirectory(dataFolder).FullName;
         Preferences = new JsonPreferences(Path.Combine(DataFolder, "preferences.json"));
         SetInternal(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", Preferences);
+        SetInternal(typeof(SecureStorage), "SetDefault", new HostSecureStorage());
         SetInternal(typeof(FileSystem), "SetCurrent", new HostFileSystem(DataFolder));
         SetInternal(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
         SetInternal(typeof(MainThread), "SetCustomImplementation", (Func<bool>)IsUiThread, (Action<Action>)Post);
@@ -224,6 +226,16 @@ public sealed class MacPlatform
         public string AppDataDirectory { get; } = Directory.CreateDirectory(Path.Combine(root, "AppData")).FullName;
         public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
         public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+    }
+
+    /// <summary>The keychain's stand-in: this host has none, so secure values last while it runs.</summary>
+    private sealed class HostSecureStorage : ISecureStorage
+    {
+        private readonly ConcurrentDictionary<string, string> _values = new();
+        public Task<string?> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));
+        public Task SetAsync(string key, string value) => Task.FromResult(_values[key] = value);
+        public bool Remove(string key) => _values.TryRemove(key, out _);
+        public void RemoveAll() => _values.Clear();
     }
 
     private sealed class HostDeviceInfo : IDeviceInfo

@@ -63,6 +63,7 @@ public abstract class AppTest
     protected async Task StartAsync(params (string Key, object Value)[] saved)
     {
         MacPlatform.Preferences.Clear();
+        SecureStorage.Default.RemoveAll();
         GlobalCache.Clear();
         foreach (var (key, value) in saved)
         {

@@ -69,6 +69,22 @@ public class BehindLoginTests : AppTest, IDisposable
     }
 
     [Fact]
+    public async Task AddOnDownload_ExtractionFailure_ShowsDownloadFailed()
+    {
+        var addOns = Directory.CreateDirectory(Path.Combine(_game, "_retail_", "Interface", "AddOns")).FullName;
+        File.WriteAllText(Path.Combine(addOns, "Troublemaker"), "a file where the add-on folder goes");
+        await StartAsync(LoggedIn());
+        var heartbeatFailure = FirstHeartbeatFailure();
+
+        await PushAsync(() => new LoadPage(Services));
+        var alert = await AlertAsync(0);
+        Assert.Equal("下载失败", alert.Title);
+        Assert.StartsWith("正式服解压失败", alert.Message);
+        await WaitUntilAsync(() => Host.CurrentPage is AccountCenterPage);
+        await StopHeartbeatAfterFirstRefusal(heartbeatFailure);
+    }
+
+    [Fact]
     public async Task AccountPage_ShowsAccountAndLogs_RefusedRecharge_AndCleanup()
     {
         var temp = Path.Combine(FileSystem.CacheDirectory, "TempDownloads");

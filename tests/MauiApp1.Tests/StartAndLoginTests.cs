@@ -17,8 +17,10 @@ public class StartAndLoginTests : AppTest
     [Fact]
     public async Task Login_BlankWrongAndExpiredMembership()
     {
-        await StartAsync();
+        await StartAsync(("cached_account", "demo"));
+        await Type("myEntry1", "");
         Assert.Equal(("错误", "账号和密码不能为空"), await ClickForAlertAsync("登录"));
+        Assert.Equal("demo", Preferences.Get("cached_account", ""));
 
         await Type("myEntry1", "demo");
         await Type("myEntry2", "wrong");
@@ -29,5 +31,7 @@ public class StartAndLoginTests : AppTest
         await Click("登录");
         await WaitUntilAsync(() => Commands.Find<Entry>(Host.CurrentPage, "inputkami") != null);
         Assert.Equal(alerts, Host.Alerts.Count);
+        Assert.False(Preferences.ContainsKey("cached_password"));
+        Assert.Equal("demo123", await SecureStorage.Default.GetAsync("cached_password"));
     }
 }

@@ -132,7 +132,7 @@ namespace MauiApp1.Platforms.MacCatalyst
         {
             // Every item built here targets this object, so the selector must match an [Export]
             // method on this class.
-            var menuItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend_IntPtr((IntPtr)Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc"),Selector.GetHandle("init")))!;
+            var menuItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(MacOSInterop.IntPtr_objc_msgSend((IntPtr)Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")), Selector.GetHandle("init")))!;
             MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setTitle:"), (IntPtr)NSString.CreateNative(title));
             MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setAction:"), new Selector(selector).Handle);
             MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setTarget:"), Handle); // 设置菜单项目标
@@ -154,7 +154,9 @@ namespace MauiApp1.Platforms.MacCatalyst
             _isMonitoring = !_isMonitoring;
             
             // 更新菜单项标题
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_monitorItem.Handle, Selector.GetHandle("setTitle:"), (IntPtr)NSString.CreateNative(_isMonitoring ? "暂停" : "开始"));
+            var title = NSString.CreateNative(_isMonitoring ? "暂停" : "开始");
+            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_monitorItem.Handle, Selector.GetHandle("setTitle:"), (IntPtr)title);
+            NSString.ReleaseNative(title); // setTitle: 已复制标题
             
             // 触发监控状态变更事件
             MonitorToggleHandler?.Invoke(_isMonitoring);

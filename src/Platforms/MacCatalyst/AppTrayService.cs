@@ -81,7 +81,9 @@ namespace MauiApp1.Platforms.MacCatalyst
         private void HandleToggleWindow(NSObject sender)
         {
             _isWindowShown = !_isWindowShown;
-            MacOSInterop.void_objc_msgSend_IntPtr(_toggleItem, Selector.GetHandle("setTitle:"), NSString.CreateNative(_isWindowShown ? "隐藏" : "显示"));
+            var title = NSString.CreateNative(_isWindowShown ? "隐藏" : "显示");
+            MacOSInterop.void_objc_msgSend_IntPtr(_toggleItem, Selector.GetHandle("setTitle:"), title);
+            NSString.ReleaseNative(title); // setTitle: 已复制标题
             ToggleWindowHandler?.Invoke(_isWindowShown);
         }
 
