@@ -124,6 +124,15 @@ namespace MauiApp1
 
                 DownLoadUrl downloader = new DownLoadUrl();
                 DecompressUrl extractor = new DecompressUrl();
+                // 解压失败与下载失败一样记下原因
+                Action<bool, string> RecordExtractFailure(string edition) => (ok, extractMessage) =>
+                {
+                    if (!ok)
+                    {
+                        _downloadErrorMessage = edition + extractMessage;
+                        _downloadCompletionSource.TrySetResult(false);
+                    }
+                };
                 if (!retailExists)
                 {
                     _downloadErrorMessage = "未找到正式服路径，跳过自动下载";
@@ -139,14 +148,7 @@ namespace MauiApp1
                         _downloadCompletionSource.TrySetResult(false);
                         return;
                     }
-                    await extractor.ExtractFileAsync(zipPath, retailPath, (ok, extractMessage) =>
-                    {
-                        if (!ok)
-                        {
-                            _downloadErrorMessage = "正式服" + extractMessage;
-                            _downloadCompletionSource.TrySetResult(false);
-                        }
-                    });
+                    await extractor.ExtractFileAsync(zipPath, retailPath, RecordExtractFailure("正式服"));
                 });
 
                 // If there is no classic folder, the run succeeds after only the retail pack.
@@ -164,17 +166,11 @@ namespace MauiApp1
                         _downloadCompletionSource.TrySetResult(false);
                         return;
                     }
-                    await extractor.ExtractFileAsync(zipPath, classicPath, (ok, extractMessage) =>
-                    {
-                        if (!ok)
-                        {
-                            _downloadErrorMessage = "怀旧服" + extractMessage;
-                            _downloadCompletionSource.TrySetResult(false);
-                        }
-                    });
+                    await extractor.ExtractFileAsync(zipPath, classicPath, RecordExtractFailure("怀旧服"));
                 });
 
-                // This cannot overwrite a false already set by a failed download or extraction callback.
+                // This cannot overwrite a false already set by a failed download or extraction
+                // callback.
                 _downloadCompletionSource.TrySetResult(true);
             }
             catch (Exception ex)

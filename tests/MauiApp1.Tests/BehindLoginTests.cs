@@ -1,5 +1,6 @@
 using MauiApp1.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls.Internals;
 
 namespace MauiApp1.Tests;
 
@@ -55,17 +56,24 @@ public class BehindLoginTests : AppTest, IDisposable
         await StopHeartbeatAfterFirstRefusal(heartbeatFailure);
     }
 
-    [Fact]
-    public async Task AddOnDownload_WithoutRetailFolder_ShowsDownloadFailed()
+    /// <summary>Logged in with the game folder, runs LoadPage through to AccountCenterPage; gives its first alert.</summary>
+    private async Task<AlertArguments> RunLoadPageForAlertAsync()
     {
         await StartAsync(LoggedIn());
         var heartbeatFailure = FirstHeartbeatFailure();
 
         await PushAsync(() => new LoadPage(Services));
         var alert = await AlertAsync(0);
-        Assert.Equal(("下载失败", "未找到正式服路径，跳过自动下载"), (alert.Title, alert.Message));
         await WaitUntilAsync(() => Host.CurrentPage is AccountCenterPage);
         await StopHeartbeatAfterFirstRefusal(heartbeatFailure);
+        return alert;
+    }
+
+    [Fact]
+    public async Task AddOnDownload_WithoutRetailFolder_ShowsDownloadFailed()
+    {
+        var alert = await RunLoadPageForAlertAsync();
+        Assert.Equal(("下载失败", "未找到正式服路径，跳过自动下载"), (alert.Title, alert.Message));
     }
 
     [Fact]
@@ -73,15 +81,10 @@ public class BehindLoginTests : AppTest, IDisposable
     {
         var addOns = Directory.CreateDirectory(Path.Combine(_game, "_retail_", "Interface", "AddOns")).FullName;
         File.WriteAllText(Path.Combine(addOns, "Troublemaker"), "a file where the add-on folder goes");
-        await StartAsync(LoggedIn());
-        var heartbeatFailure = FirstHeartbeatFailure();
 
-        await PushAsync(() => new LoadPage(Services));
-        var alert = await AlertAsync(0);
+        var alert = await RunLoadPageForAlertAsync();
         Assert.Equal("下载失败", alert.Title);
         Assert.StartsWith("正式服解压失败", alert.Message);
-        await WaitUntilAsync(() => Host.CurrentPage is AccountCenterPage);
-        await StopHeartbeatAfterFirstRefusal(heartbeatFailure);
     }
 
     [Fact]
