@@ -1,7 +1,6 @@
 using UIKit;
 using MauiApp1.Services;
 using RestSharp;
-using NSExpression = Foundation.NSExpression;
 using MauiApp1.Services.Interfaces;
 
 
@@ -28,7 +27,7 @@ public partial class MainPage : ContentPage
         _modifyBtnTokenSource = new CancellationTokenSource();
         _registerBtnTokenSource = new CancellationTokenSource();
         AutoLabel.TextColor = checkbox.IsChecked ? Colors.Blue : Colors.White;
-        checkbox_CheckedChanged();
+        InitializeLayout();
     }
 
     protected override async void OnAppearing()
@@ -125,7 +124,7 @@ public partial class MainPage : ContentPage
 
     }
 
-    private void checkbox_CheckedChanged()
+    private void InitializeLayout()
     {
         checkbox.Margin = new Thickness(20, 3, 0, 0);
         closeButton.IsVisible = false;
@@ -179,8 +178,6 @@ public partial class MainPage : ContentPage
     protected override void OnHandlerChanged()
     {
         base.OnHandlerChanged();
-        // 假设 myEntry1 和 myEntry2 是你的 MAUI Entry 控件的 x:Name
-        // 确保你的 Entry 控件在 XAML 中有 x:Name 属性
         if (myEntry1.Handler?.PlatformView is UITextField uiTextField1)
         {
             uiTextField1.BorderStyle = UITextBorderStyle.None;
@@ -291,10 +288,10 @@ public partial class MainPage : ContentPage
 
     private async void OnLoginButtonClicked(object sender, EventArgs e)
     {
-        await LoginService();
+        await LoginAsync();
     }
 
-    private async Task LoginService()
+    private async Task LoginAsync()
     {
         var account = myEntry1.Text;
         var password = myEntry2.Text;

@@ -61,8 +61,6 @@ namespace Foundation
         public static NSThread Current => new();
         public bool IsMainThread => false;
     }
-
-    public class NSExpression : NSObject { }
 }
 
 namespace ObjCRuntime
