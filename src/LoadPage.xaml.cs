@@ -119,8 +119,8 @@ namespace MauiApp1
                 // The colours and both URLs are requested before the folder check, so these
                 // requests run even when the retail folder is missing.
                 await GetColorsAsync();
-                string mainGameUrl = await GetDownloadUrlAsync("retail_addons_new2");
-                string mainGameUrl_wlk = await GetDownloadUrlAsync("wlk_addons_new2");
+                string retailUrl = await GetDownloadUrlAsync("retail_addons_new2");
+                string classicUrl = await GetDownloadUrlAsync("wlk_addons_new2");
 
                 DownLoadUrl downloader = new DownLoadUrl();
                 DecompressUrl extractor = new DecompressUrl();
@@ -139,8 +139,7 @@ namespace MauiApp1
                     _downloadCompletionSource.TrySetResult(false);
                     return;
                 }
-                var downloadTasks = new List<Task>();
-                await downloader.DownloadFileAsync(mainGameUrl, async (success, message, zipPath) =>
+                await downloader.DownloadFileAsync(retailUrl, async (success, message, zipPath) =>
                 {
                     if (!success)
                     {
@@ -158,7 +157,7 @@ namespace MauiApp1
                     return;
                 }
 
-                await downloader.DownloadFileAsync(mainGameUrl_wlk, async (success, message, zipPath) =>
+                await downloader.DownloadFileAsync(classicUrl, async (success, message, zipPath) =>
                 {
                     if (!success)
                     {
@@ -177,9 +176,6 @@ namespace MauiApp1
             {
                 _downloadErrorMessage = "插件更新出错: " + ex.Message;
                 _downloadCompletionSource.TrySetResult(false);
-            }
-            finally
-            {
             }
         }
         public async Task<string> PickFolderAsync()
@@ -223,7 +219,7 @@ namespace MauiApp1
             }
             await downloadTask;
             progressBar.Progress = 1.0;
-            percentageLabel.Text = $"100%";
+            percentageLabel.Text = "100%";
       
 
             if (!string.IsNullOrEmpty(_downloadErrorMessage))
