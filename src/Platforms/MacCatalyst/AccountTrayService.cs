@@ -7,8 +7,6 @@ using System.Reflection;
 
 // ReSharper disable ExceptionNotDocumentedOptional
 
-// ReSharper disable InvalidXmlDocComment
-
 namespace MauiApp1.Platforms.MacCatalyst
 {
     /// <summary>
@@ -24,7 +22,7 @@ namespace MauiApp1.Platforms.MacCatalyst
         private NSObject? _statusBarButton; // 状态栏按钮
         private NSObject? _statusBarImage; // 状态栏图片
         private NSObject? _menu; // 菜单
-        private bool _isInitialized; // 新增初始化标记
+        private bool _isInitialized; // 初始化标记
         private NSObject? _monitorItem;
 
      
@@ -54,19 +52,19 @@ namespace MauiApp1.Platforms.MacCatalyst
             _systemStatusBarObj = _statusBarObj.PerformSelector(new Selector("systemStatusBar"));
             // A length of -1 asks AppKit for a variable-length item that sizes itself to its
             // content.
-            _statusBarItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend_nfloat((IntPtr)_systemStatusBarObj.Handle, Selector.GetHandle("statusItemWithLength:"), -1))!;
-            _statusBarButton = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend((IntPtr)_statusBarItem.Handle, Selector.GetHandle("button")))!;
+            _statusBarItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend_nfloat(_systemStatusBarObj.Handle, Selector.GetHandle("statusItemWithLength:"), -1))!;
+            _statusBarButton = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(_statusBarItem.Handle, Selector.GetHandle("button")))!;
 
             // 加载资源文件（确保路径正确）
             var assembly = Assembly.GetExecutingAssembly();
-            const string resourceName = "MauiApp1.Res.trayicon.png"; // 根据实际路径修改
+            const string resourceName = "MauiApp1.Res.trayicon.png";
             using var stream = assembly.GetManifestResourceStream(resourceName);
             if (stream != null)
             {
                 var data = NSData.FromStream(stream);
                 _statusBarImage = new NSImage(data!);
-                MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_statusBarButton.Handle, Selector.GetHandle("setImage:"),_statusBarImage.Handle);
-                MacOSInterop.void_objc_msgSend_bool((IntPtr)_statusBarImage.Handle, Selector.GetHandle("setTemplate:"), true); // 支持暗黑模式
+                MacOSInterop.void_objc_msgSend_IntPtr(_statusBarButton.Handle, Selector.GetHandle("setImage:"),_statusBarImage.Handle);
+                MacOSInterop.void_objc_msgSend_bool(_statusBarImage.Handle, Selector.GetHandle("setTemplate:"), true); // 支持暗黑模式
             }
             else
             {
@@ -76,9 +74,9 @@ namespace MauiApp1.Platforms.MacCatalyst
             }
 
             // 绑定菜单动作
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_statusBarButton.Handle, Selector.GetHandle("setTarget:"), Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_statusBarButton.Handle, Selector.GetHandle("setTarget:"), Handle);
             // Must stay identical to the [Export] name on HandleButtonClick.
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_statusBarButton.Handle, Selector.GetHandle("setAction:"), new Selector("handleButtonClick:").Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_statusBarButton.Handle, Selector.GetHandle("setAction:"), new Selector("handleButtonClick:").Handle);
 
 
             CreateMenu();
@@ -98,33 +96,33 @@ namespace MauiApp1.Platforms.MacCatalyst
         // 创建菜单
         private void CreateMenu()
         {
-            _menu = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend((IntPtr)Class.GetHandle("NSMenu"), Selector.GetHandle("alloc")))!;
-            MacOSInterop.IntPtr_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("initWithTitle:"), (IntPtr)NSString.CreateNative("Context Menu"));
+            _menu = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(Class.GetHandle("NSMenu"), Selector.GetHandle("alloc")))!;
+            MacOSInterop.IntPtr_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("initWithTitle:"), NSString.CreateNative("Context Menu"));
             
 
             // 添加暂停/开始菜单项
             _monitorItem = CreateMenuItem("暂停", "handleMonitorToggle:");
             // Starts as "暂停" to match _isMonitoring starting as true.
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("addItem:"), (IntPtr)_monitorItem.Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("addItem:"), _monitorItem.Handle);
 
             // 分隔线
-            var separator = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend((IntPtr)Class.GetHandle("NSMenuItem"), Selector.GetHandle("separatorItem")))!;
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("addItem:"), (IntPtr)separator.Handle);
+            var separator = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("separatorItem")))!;
+            MacOSInterop.void_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("addItem:"), separator.Handle);
             
             // 添加常规菜单项
             var actionItem = CreateMenuItem("设置", "handleSettings:");
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("addItem:"), (IntPtr)actionItem.Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("addItem:"), actionItem.Handle);
             
             // 分隔线
-             separator = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend((IntPtr)Class.GetHandle("NSMenuItem"), Selector.GetHandle("separatorItem")))!;
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("addItem:"), (IntPtr)separator.Handle);
+             separator = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("separatorItem")))!;
+            MacOSInterop.void_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("addItem:"), separator.Handle);
             
             // 添加常规菜单项
             var quitItem = CreateMenuItem("退出", "handleQuit:");
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_menu.Handle, Selector.GetHandle("addItem:"), (IntPtr)quitItem.Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_menu.Handle, Selector.GetHandle("addItem:"), quitItem.Handle);
          
             // 将菜单绑定到状态栏项
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_statusBarItem.Handle, Selector.GetHandle("setMenu:"), (IntPtr)_menu.Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(_statusBarItem.Handle, Selector.GetHandle("setMenu:"), _menu.Handle);
         }
 
         // 创建菜单项
@@ -132,10 +130,10 @@ namespace MauiApp1.Platforms.MacCatalyst
         {
             // Every item built here targets this object, so the selector must match an [Export]
             // method on this class.
-            var menuItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(MacOSInterop.IntPtr_objc_msgSend((IntPtr)Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")), Selector.GetHandle("init")))!;
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setTitle:"), (IntPtr)NSString.CreateNative(title));
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setAction:"), new Selector(selector).Handle);
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)menuItem.Handle, Selector.GetHandle("setTarget:"), Handle); // 设置菜单项目标
+            var menuItem = Runtime.GetNSObject(MacOSInterop.IntPtr_objc_msgSend(MacOSInterop.IntPtr_objc_msgSend(Class.GetHandle("NSMenuItem"), Selector.GetHandle("alloc")), Selector.GetHandle("init")))!;
+            MacOSInterop.void_objc_msgSend_IntPtr(menuItem.Handle, Selector.GetHandle("setTitle:"), NSString.CreateNative(title));
+            MacOSInterop.void_objc_msgSend_IntPtr(menuItem.Handle, Selector.GetHandle("setAction:"), new Selector(selector).Handle);
+            MacOSInterop.void_objc_msgSend_IntPtr(menuItem.Handle, Selector.GetHandle("setTarget:"), Handle); // 设置菜单项目标
             return menuItem;
         }
         
@@ -155,7 +153,7 @@ namespace MauiApp1.Platforms.MacCatalyst
             
             // 更新菜单项标题
             var title = NSString.CreateNative(_isMonitoring ? "暂停" : "开始");
-            MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_monitorItem.Handle, Selector.GetHandle("setTitle:"), (IntPtr)title);
+            MacOSInterop.void_objc_msgSend_IntPtr(_monitorItem.Handle, Selector.GetHandle("setTitle:"), title);
             NSString.ReleaseNative(title); // setTitle: 已复制标题
             
             // 触发监控状态变更事件
@@ -184,7 +182,7 @@ namespace MauiApp1.Platforms.MacCatalyst
         /// <summary>
         /// Starts true to match the initial "暂停" menu title.
         /// </summary>
-        private bool _isMonitoring = true; // 新增监控状态标记
+        private bool _isMonitoring = true; // 监控状态标记
         // 释放资源
         protected override void Dispose(bool disposing)
         {
@@ -194,7 +192,7 @@ namespace MauiApp1.Platforms.MacCatalyst
                 if (_statusBarItem != null && _menu != null)
                 {
                     // The menu is detached from the item before it is released.
-                    MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_statusBarItem.Handle, Selector.GetHandle("setMenu:"), IntPtr.Zero);
+                    MacOSInterop.void_objc_msgSend_IntPtr(_statusBarItem.Handle, Selector.GetHandle("setMenu:"), IntPtr.Zero);
                 }
 
                 // 按依赖顺序释放资源
@@ -206,7 +204,7 @@ namespace MauiApp1.Platforms.MacCatalyst
                 if (_statusBarItem != null)
                 {
                     // 从状态栏移除菜单项
-                    MacOSInterop.void_objc_msgSend_IntPtr((IntPtr)_systemStatusBarObj.Handle, Selector.GetHandle("removeStatusItem:"), (IntPtr)_statusBarItem.Handle);
+                    MacOSInterop.void_objc_msgSend_IntPtr(_systemStatusBarObj.Handle, Selector.GetHandle("removeStatusItem:"), _statusBarItem.Handle);
                     _statusBarItem.Dispose();
                     _statusBarItem = null;
                 }
