@@ -27,7 +27,7 @@ namespace MauiApp1.Services
                 // objects it creates, such as the options dictionary, are released before the
                 // block returns. Any exception, including a timeout from the helper, becomes
                 // false.
-                var hasPermission = await ExecuteOnMainThreadAsync(() =>
+                return await ExecuteOnMainThreadAsync(() =>
                 {
                     using (var pool = new Foundation.NSAutoreleasePool())
                     {
@@ -40,7 +40,6 @@ namespace MauiApp1.Services
                         };
                     }
                 });
-                return hasPermission;
             }
             catch (Exception ex)
             {
@@ -62,7 +61,7 @@ namespace MauiApp1.Services
                     return true;
 
                 // 请求权限
-                var result = await ExecuteOnMainThreadAsync(() =>
+                return await ExecuteOnMainThreadAsync(() =>
                 {
                     using (var pool = new Foundation.NSAutoreleasePool())
                     {
@@ -75,7 +74,6 @@ namespace MauiApp1.Services
                         };
                     }
                 });
-                return result;
             }
             catch (Exception ex)
             {

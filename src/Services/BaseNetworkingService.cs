@@ -61,8 +61,6 @@ namespace MauiApp1.Services
             CurrentRequestId = id;
             try
             {
-                if (requestId == null) requestId = Guid.NewGuid().ToString();
-
                 // 1. 构建请求参数
                 long timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 string requestSafeCode = Guid.NewGuid().ToString("N").Substring(0, 32);

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using MauiApp1.Models;
-using MauiApp1;
 
 namespace MauiApp1.Services
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using MauiApp1.Models;
-using MauiApp1; // 添加对App命名空间的引用
 
 namespace MauiApp1.Services
 {
@@ -75,9 +74,9 @@ namespace MauiApp1.Services
                         // non-null. Otherwise the error callback runs.
                         if (response?.moreOtherData != null)
                         {
-                            var request_safe_code = response.moreOtherData.request_safe_code;
+                            var requestSafeCode = response.moreOtherData.request_safe_code;
 
-                            if (request_safe_code != null)
+                            if (requestSafeCode != null)
                             {
                                 // 请求成功，调用成功回调
                                 var successResult = new PasswordResetResult(true, "密码修改成功");

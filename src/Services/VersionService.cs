@@ -44,12 +44,12 @@ public class VersionService
                 if (success)
                 {
 
-                    var post = JsonSerializer.Deserialize<VersionData>(res);
+                    var versionData = JsonSerializer.Deserialize<VersionData>(res);
 
                     // A reply with no list, or an empty one, raises neither callback.
-                    if (post?.list is { Count: > 0 })
+                    if (versionData?.list is { Count: > 0 })
                     {
-                        VersionCheckResult result = new VersionCheckResult(isSuccess: true, message: "请求成功，版本号: " + post.list[0].number + ",更新url地址: " + post.list[0].update_package, data: post);
+                        VersionCheckResult result = new VersionCheckResult(isSuccess: true, message: "请求成功，版本号: " + versionData.list[0].number + ",更新url地址: " + versionData.list[0].update_package, data: versionData);
                                successCallBack?.Invoke(result);
                     }
                 }
@@ -71,7 +71,7 @@ public class VersionService
             _networkingService.OnRequestCompleted += requestCompletedHandler;
             _networkingService.OnRequestFinish += requestFinishHandler;
 
-            // 调用修改后的请求方法（传入事件携带的 requestId）
+            // 发送请求（传入本次请求的 requestId）
             await _networkingService.BaseNetworkingAsync(VersionCheckEndpoint, null, _currentRequestId);
         }
         catch (Exception ex)
