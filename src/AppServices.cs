@@ -33,8 +33,8 @@ namespace MauiApp1
             PasswordResetService passwordReset,
             CardRechargeService cardRecharge,
             UserInfoService userInfo,
-            IAppTrayService ApptrayService,
-            IAccountTrayService AccounttrayService,
+            IAppTrayService appTrayService,
+            IAccountTrayService accountTrayService,
             BaseNetworkingService networking,     
             VersionService versionService,
             DownLoadUrlService downloadUrl,
@@ -49,8 +49,8 @@ namespace MauiApp1
             PasswordReset = passwordReset;
             CardRecharge = cardRecharge;
             UserInfo = userInfo;
-            AppTray = ApptrayService;
-            AccountTray = AccounttrayService;
+            AppTray = appTrayService;
+            AccountTray = accountTrayService;
             Networking = networking;
             Version = versionService;
             DownloadUrl = downloadUrl;

@@ -61,9 +61,6 @@ public static class MauiProgram
         // 注册 BaseNetworkingService 为单例实例
         builder.Services.AddSingleton<BaseNetworkingService>(provider =>
         {
-            var client = provider.GetRequiredService<RestClient>(); // 获取 RestClient
-
-            // 或者使用现有的 Instance 属性（如果它已经是设计为单例访问）
             return BaseNetworkingService.Instance;
         });
 
