@@ -146,8 +146,8 @@ public partial class MainPage : ContentPage
 
             if (_vipPopup != null) // 防止取消订阅空引用异常 
             {
-                _vipPopup.Closed -= OnVipPopupClosed; // 可选：取消订阅事件
-                _vipPopup = null; // 可选：清空弹窗引用
+                _vipPopup.Closed -= OnVipPopupClosed; // 取消订阅事件
+                _vipPopup = null; // 清空弹窗引用
             }
         }
     }

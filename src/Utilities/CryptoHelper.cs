@@ -54,8 +54,7 @@ namespace MauiApp1.Utilities
 
                 var encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.Key); // 密钥同时用作IV
                 var dataBytes = Encoding.UTF8.GetBytes(data);
-                var encryptedBytes = encryptor.TransformFinalBlock(dataBytes, 0, dataBytes.Length);
-                return encryptedBytes;
+                return encryptor.TransformFinalBlock(dataBytes, 0, dataBytes.Length);
             }
 
         }
@@ -87,7 +86,7 @@ namespace MauiApp1.Utilities
         /// </summary>
         public static string ToHexString(byte[] bytes)
         {
-            string hexString1 = string.Empty;
+            string result = string.Empty;
             if (bytes != null)
             {
                 StringBuilder hexString = new StringBuilder();
@@ -96,10 +95,10 @@ namespace MauiApp1.Utilities
                     hexString.Append(bytes[i].ToString("X2"));
                 }
 
-                hexString1 = hexString.ToString();
+                result = hexString.ToString();
             }
 
-            return hexString1;
+            return result;
         }
 
         /// <summary>
